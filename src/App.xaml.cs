@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace KaptionCleaner;
+
+public partial class App : Application
+{
+}
