@@ -98,7 +98,7 @@ public partial class MainWindow
             foreach (var item in result.Removed)
                 ResultsList.Items.Add("✓ Removido: " + item.Description);
             foreach (var failure in result.Failures)
-                ResultsList.Items.Add("⚠ Não removido: " + failure.Item.Location + " — " + failure.Reason);
+                ResultsList.Items.Add("⚠ Não removido: " + failure.Item.Location + " — " + failure.Message);
 
             StatusText.Text = Status(result.Failures.Count == 0 ? T("Limpeza concluída. Reinicie o Chrome.", "Cleanup complete. Restart Chrome.") : T("Limpeza concluída com avisos.", "Cleanup completed with warnings."));
             MessageBox.Show(result.Failures.Count == 0 ? T("Limpeza concluída. Recomendamos reiniciar o Chrome.", "Cleanup complete. We recommend restarting Chrome.") : T("A limpeza terminou, mas alguns itens não puderam ser removidos. Feche o Chrome e tente novamente.", "Cleanup finished, but some items could not be removed. Close Chrome and try again."), "Kaption.ai Cleaner", MessageBoxButton.OK, result.Failures.Count == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);

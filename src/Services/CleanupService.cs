@@ -69,7 +69,7 @@ public sealed class CleanupService
     /// <summary>
     /// Only Confirmed items are touched; Review items are skipped entirely.
     /// </summary>
-    public async Task<CleanupResult> RemoveAsync(IEnumerable<DetectedItem> items, IProgress<string>? progress, CancellationToken token)
+    public async Task<CleanupResult> RemoveAsync(IEnumerable<DetectedItem> items, IProgress<string>? progress, CancellationToken token = default)
     {
         var targets = items.Where(x => x.IsRemovable).ToList();
         var result = new CleanupResult();
@@ -174,7 +174,7 @@ public sealed class CleanupService
         return (RegistryHive.LocalMachine, RegistryView.Registry64, location[5..]);
     }
 
-    public async Task<int> RestoreLatestPolicyBackupAsync(CancellationToken token)
+    public async Task<int> RestoreLatestPolicyBackupAsync(CancellationToken token = default)
     {
         var folder = _backupRoot;
         if (!Directory.Exists(folder)) return 0;
