@@ -138,12 +138,15 @@ public sealed class ServiceTests : IDisposable
         var file = WriteFile(Path.Combine(Roaming, "kaption.ai.log"));
         var missing = new DetectedItem(ItemKind.Policy, @"HKLM\Software\Policies\Missing", "policy", Confidence.Confirmed, RegistryValueName: "Kaption.ai");
         var fileItem = new DetectedItem(ItemKind.File, file, "file", Confidence.Confirmed);
+        // The key is there, but its value went away after the scan.
+        SetPolicy(RegistryHive.CurrentUser, RegistryView.Default, Policies, "Other", "x", RegistryValueKind.String);
+        var gone = new DetectedItem(ItemKind.Policy, @"HKCU\" + Policies, "policy", Confidence.Confirmed, RegistryValueName: "Kaption.ai");
 
-        var result = await new CleanupService(_logger).RemoveAsync([missing, fileItem], null);
+        var result = await new CleanupService(_logger).RemoveAsync([missing, gone, fileItem], null);
 
         var failure = Assert.Single(result.Failures);
         Assert.Equal((missing, "Chave de política não encontrada."), (failure.Item, failure.Message));
-        Assert.Equal([fileItem], result.Removed);
+        Assert.Equal([gone, fileItem], result.Removed);
         Assert.False(File.Exists(file));
     }
 

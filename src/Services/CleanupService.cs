@@ -142,6 +142,8 @@ public sealed class CleanupService
             // Environment variables are kept unexpanded so that an ExpandString value is restored
             // exactly as stored.
             var value = key.GetValue(item.RegistryValueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+            // A value that went away after the scan has nothing to back up.
+            if (value is null) continue;
             entries.Add(BackupEntry.From(item.Location, item.RegistryValueName, value, key.GetValueKind(item.RegistryValueName)));
         }
         await File.WriteAllTextAsync(file, JsonSerializer.Serialize(entries, new JsonSerializerOptions { WriteIndented = true }), token);
