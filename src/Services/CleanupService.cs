@@ -121,7 +121,8 @@ public sealed class CleanupService
     private static async Task CloseChromeAsync()
     {
         foreach (var process in Process.GetProcessesByName("chrome"))
-            try { process.CloseMainWindow(); } catch { }
+            using (process)
+                try { process.CloseMainWindow(); } catch { }
         await Task.Delay(1500);
     }
 
