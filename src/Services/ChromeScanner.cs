@@ -65,12 +65,11 @@ public sealed class ChromeScanner
                 // extensions are left alone.
                 if (!KaptionEvidence.Contains(json)) { continue; }
                 var manifestFolder = Path.GetDirectoryName(manifest);
-                // Despite its name, "version" holds the parent of the version folder, which is the
-                // extension's id folder. Removing that path takes every installed version at once, so it
-                // is added only once.
-                var version = Directory.GetParent(manifestFolder!)?.FullName ?? manifestFolder;
-                if (result.Items.Any(x => x.Location == version)) { continue; }
-                result.Items.Add(new DetectedItem(ItemKind.Extension, version!, "Manifesto de extensão contém referência explícita ao Kaption.ai.", Confidence.Confirmed, Path.GetFileName(profile)));
+                // The parent of the version folder is the extension's id folder. Removing that path
+                // takes every installed version at once, so it is added only once.
+                var extensionFolder = Directory.GetParent(manifestFolder!)?.FullName ?? manifestFolder;
+                if (result.Items.Any(x => x.Location == extensionFolder)) { continue; }
+                result.Items.Add(new DetectedItem(ItemKind.Extension, extensionFolder!, "Manifesto de extensão contém referência explícita ao Kaption.ai.", Confidence.Confirmed, Path.GetFileName(profile)));
                 _logger.Log("Extensão confirmada em " + Path.GetFileName(profile) + ".");
             }
             catch (UnauthorizedAccessException)
