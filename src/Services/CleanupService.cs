@@ -137,8 +137,8 @@ public sealed class CleanupService
         foreach (var item in targets.Where(x => x.Kind == ItemKind.Policy))
         {
             var (hive, view, path) = ParsePolicyLocation(item.Location);
-            using var stateHive = RegistryKey.OpenBaseKey(hive, view);
-            using var key = stateHive.OpenSubKey(path);
+            using var root = RegistryKey.OpenBaseKey(hive, view);
+            using var key = root.OpenSubKey(path);
             if (key is null || item.RegistryValueName is null) continue;
             // Environment variables are kept unexpanded so that an ExpandString value is restored
             // exactly as stored.
@@ -156,8 +156,8 @@ public sealed class CleanupService
         // A policy item without a value name is skipped quietly rather than reported as a failure.
         if (item.RegistryValueName is null) return;
         var (hive, view, path) = ParsePolicyLocation(item.Location);
-        using var state = RegistryKey.OpenBaseKey(hive, view);
-        using var key = state.OpenSubKey(path, true) ?? throw new IOException("Chave de política não encontrada.");
+        using var root = RegistryKey.OpenBaseKey(hive, view);
+        using var key = root.OpenSubKey(path, true) ?? throw new IOException("Chave de política não encontrada.");
         // With throwOnMissingValue set to false, a value that has already gone counts as success.
         key.DeleteValue(item.RegistryValueName, false);
     }
@@ -189,9 +189,9 @@ public sealed class CleanupService
         foreach (var entry in entries)
         {
             var (hive, view, path) = ParsePolicyLocation(entry.Location);
-            using var state = RegistryKey.OpenBaseKey(hive, view);
+            using var root = RegistryKey.OpenBaseKey(hive, view);
             // The key is recreated if the removal left it missing.
-            using var key = state.CreateSubKey(path, true);
+            using var key = root.CreateSubKey(path, true);
             key.SetValue(entry.Name, entry.ToValue(), entry.Kind);
             restored++;
         }
