@@ -128,10 +128,9 @@ public sealed class CleanupService
 
     private async Task<string> CreateBackupAsync(List<DetectedItem> targets, CancellationToken token)
     {
-        var folder = _backupRoot;
         // The timestamp has one-second resolution, so two backups within the same second share a
         // file name.
-        var file = Path.Combine(folder, $"backup-{DateTime.Now:yyyyMMdd-HHmmss}.json");
+        var file = Path.Combine(_backupRoot, $"backup-{DateTime.Now:yyyyMMdd-HHmmss}.json");
         var entries = new List<BackupEntry>();
         // Files and folders are not backed up; only policy values are saved.
         foreach (var item in targets.Where(x => x.Kind == ItemKind.Policy))
@@ -179,10 +178,9 @@ public sealed class CleanupService
 
     public async Task<int> RestoreLatestPolicyBackupAsync(CancellationToken token = default)
     {
-        var folder = _backupRoot;
-        if (!Directory.Exists(folder)) return 0;
+        if (!Directory.Exists(_backupRoot)) return 0;
         // The newest backup is picked by file creation time, not by the timestamp in its name.
-        var file = Directory.EnumerateFiles(folder, "backup-*.json").OrderByDescending(File.GetCreationTimeUtc).FirstOrDefault();
+        var file = Directory.EnumerateFiles(_backupRoot, "backup-*.json").OrderByDescending(File.GetCreationTimeUtc).FirstOrDefault();
         if (file is null) return 0;
         var entries = JsonSerializer.Deserialize<List<BackupEntry>>(await File.ReadAllTextAsync(file, token)) ?? [];
         var restored = 0;
