@@ -24,7 +24,7 @@ public partial class MainWindow
     /// stay in the old language until they are built again.
     /// </summary>
     private string T(string ptBr, string en) => _english ? en : ptBr;
-    private string Status(string text) => T("Status", "Status") + ": " + text;
+    private string Status(string text) => "Status: " + text;
 
     private void ApplyLanguage()
     {
